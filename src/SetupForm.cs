@@ -190,7 +190,7 @@ namespace RenvoMex.WebSetup
             // folder, and a package that does not end in .zip.
             string[] unsafePortable = new[] {
                 portableJson.Replace("velopack-portable", "other"),
-                portableJson.Replace("RenvoMex.exe", "..\\x.exe"),
+                portableJson.Replace("RenvoMex.exe", "..\\\\x.exe"),
                 portableJson.Replace("Connection-Fix-1.0.306.zip", "Connection-Fix-1.0.306.exe") };
             for (int i = 0; i < unsafePortable.Length; i++)
             {

@@ -116,7 +116,7 @@ internal sealed class SetupWindow : Form {
     }
     private async Task Run() {
         if(running) return; running=true; installStarted=false; retry.Visible=false; speed.Text=""; detail.Text="";
-        CancellationToken stop=cancel.Token;
+        CancellationToken stop=cancel.Token; bool discarded=false;
         try {
             status.Text="Connecting to downloads.example…";
             var release=await Task.Run(()=>Downloader.FetchRelease(stop));
@@ -140,7 +140,7 @@ internal sealed class SetupWindow : Form {
                 await Task.Run(()=>Downloader.Download(release,partial,(d,t)=>Interlocked.Exchange(ref done,d),stop)); downloading=false; ticker.Stop(); Render(); speed.Text=""; status.Text="Verifying the download…"; detail.Text="";
                 // A hash mismatch deletes the partial file, so Retry starts from zero instead of
                 // resuming bad bytes.
-                if(await Task.Run(()=>Downloader.Sha256(partial,stop))!=release.Sha256) { File.Delete(partial); throw new InvalidDataException("The downloaded file is damaged. Please retry."); }
+                if(await Task.Run(()=>Downloader.Sha256(partial,stop))!=release.Sha256) { File.Delete(partial); discarded=true; throw new InvalidDataException("The downloaded file is damaged. Please retry."); }
                 // The file is renamed only after it is verified, so the final name always holds a
                 // checked package.
                 File.Move(partial,final);
@@ -160,10 +160,11 @@ internal sealed class SetupWindow : Form {
             }
         } catch(Exception error) {
             // Cancellation or a disposed window ends quietly; any other error shows the window
-            // again with a message chosen by error type and installStarted.
+            // again with a message chosen by error type and installStarted, and says whether the
+            // downloaded data was kept.
             downloading=false; ticker.Stop(); if(stop.IsCancellationRequested || IsDisposed) return;
             if(!Visible) Show(); cancelButton.Enabled=true; speed.Text=""; status.Text=error is InvalidDataException ? error.Message : installStarted ? "Installation failed: "+error.Message : "Download failed. Check your connection and retry.";
-            detail.Text = "Downloaded data is kept; Retry continues where it stopped."; retry.Visible=true;
+            detail.Text = discarded ? "Retry downloads it again from the start." : "Downloaded data is kept; Retry continues where it stopped."; retry.Visible=true;
         } finally { running=false; }
     }
 
