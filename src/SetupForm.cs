@@ -20,7 +20,7 @@ namespace RenvoMex.WebSetup
         {
             // Set process-wide before any request, so every later HttpWebRequest, including those
             // made by the self-tests, uses these protocols.
-            System.Net.ServicePointManager.SecurityProtocol = System.Net.SecurityProtocolType.Tls12 | (System.Net.SecurityProtocolType)12288;
+            System.Net.ServicePointManager.SecurityProtocol = System.Net.SecurityProtocolType.Tls12 | System.Net.SecurityProtocolType.Tls13;
             System.Net.ServicePointManager.DefaultConnectionLimit = 4;
 
             // Self-test switches are handled before the visual-style calls and never create a
