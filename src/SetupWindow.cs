@@ -91,7 +91,7 @@ internal sealed class SetupWindow : Form {
         status.Text = "Downloading RenvoMex…"; fill.Width = bar.Width*52/100; detail.Text = "120.4 / 231.5 MB  ·  52%"; speed.Text = "8.4 MB/s  ·  14 s left";
         // Close is posted with BeginInvoke so the window closes only after the Shown handler has
         // finished.
-        using(Bitmap i = new Bitmap(Width,Height)) { DrawToBitmap(i,new Rectangle(0,0,Width,Height)); i.Save(Path.GetFullPath(file)); }
+        using(Bitmap image = new Bitmap(Width,Height)) { DrawToBitmap(image,new Rectangle(0,0,Width,Height)); image.Save(Path.GetFullPath(file)); }
         BeginInvoke(new Action(Close));
     }
     /// <summary>
@@ -126,8 +126,8 @@ internal sealed class SetupWindow : Form {
                 await Finish(Path.Combine(PortableInstall.Folder,release.MainExe));
                 return;
             }
-            string exe=Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),"RenvoMex-WebSetup");
-            Directory.CreateDirectory(exe); string final=Path.Combine(exe,release.FileName), partial=final+".partial"; Interlocked.Exchange(ref total,release.Bytes);
+            string folder=Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),"RenvoMex-WebSetup");
+            Directory.CreateDirectory(folder); string final=Path.Combine(folder,release.FileName), partial=final+".partial"; Interlocked.Exchange(ref total,release.Bytes);
             // An existing package is reused only when both its size and its hash match; otherwise
             // it is deleted and the download resumes from the .partial file.
             if(!(File.Exists(final)&&new FileInfo(final).Length==release.Bytes&&await Task.Run(()=>Downloader.Sha256(final,stop))==release.Sha256)) {
@@ -155,7 +155,7 @@ internal sealed class SetupWindow : Form {
             } else {
                 // The window hides while the installer runs, and its exit code becomes Result. The
                 // package is deleted either way, so a rerun downloads it again.
-                var info=new ProcessStartInfo(final){UseShellExecute=false,WorkingDirectory=exe}; using(Process process=Process.Start(info)) { Hide(); await Task.Run(()=>process.WaitForExit()); Result=process.ExitCode; } try { File.Delete(final); } catch(Exception) {} if(Result==0) {Close(); return;}
+                var info=new ProcessStartInfo(final){UseShellExecute=false,WorkingDirectory=folder}; using(Process process=Process.Start(info)) { Hide(); await Task.Run(()=>process.WaitForExit()); Result=process.ExitCode; } try { File.Delete(final); } catch(Exception) {} if(Result==0) {Close(); return;}
                 Show(); cancelButton.Enabled=true; status.Text="Installation did not finish."; detail.Text="Run the setup again, or ask for help on Discord."; retry.Visible=true;
             }
         } catch(Exception error) {

@@ -20,7 +20,7 @@ namespace RenvoMex.WebSetup
         double lastTime = -1;
         double rate;
         long lastBytes;
-        bool has;
+        bool hasRate;
 
         //Starts a new measurement at the current progress: a reset, a resume, and the verify
         //pass must never be divided against the previous measurement's elapsed time.
@@ -28,12 +28,12 @@ namespace RenvoMex.WebSetup
         {
             lastTime = clock.Elapsed.TotalSeconds;
             lastBytes = bytes;
-            has = false;
+            hasRate = false;
             rate = 0;
         }
 
-        public bool HasRate { get { return has; } }
-        public double BytesPerSecond { get { return has ? rate : 0; } }
+        public bool HasRate { get { return hasRate; } }
+        public double BytesPerSecond { get { return hasRate ? rate : 0; } }
 
         public void Sample(long bytes)
         {
@@ -54,8 +54,8 @@ namespace RenvoMex.WebSetup
             double instant = (bytes - lastBytes) / dt;
             //The first rate is the instant one, so the ETA shows within the first second;
             //afterwards it tracks with a 2.5 s time constant, low-pass so dips smooth out.
-            rate = has ? rate + (instant - rate) * Math.Min(1.0, dt / 2.5) : instant;
-            has = true;
+            rate = hasRate ? rate + (instant - rate) * Math.Min(1.0, dt / 2.5) : instant;
+            hasRate = true;
             lastTime = now;
             lastBytes = bytes;
         }
