@@ -264,8 +264,7 @@ namespace RenvoMex.WebSetup
                     {
                         if (resp.StatusCode != HttpStatusCode.OK)
                             throw new WebException("HTTP " + (int)resp.StatusCode);
-                        string json = reader.ReadToEnd();
-                        return ReleaseInfo.Parse(json);
+                        return ReleaseInfo.Parse(reader.ReadToEnd());
                     }
                 }
                 catch (Exception ex)

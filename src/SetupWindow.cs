@@ -155,7 +155,7 @@ internal sealed class SetupWindow : Form {
             } else {
                 // The window hides while the installer runs, and its exit code becomes Result. The
                 // package is deleted either way, so a rerun downloads it again.
-                var info=new ProcessStartInfo(final){UseShellExecute=false,WorkingDirectory=folder}; using(Process process=Process.Start(info)) { Hide(); await Task.Run(()=>process.WaitForExit()); Result=process.ExitCode; } try { File.Delete(final); } catch(Exception) {} if(Result==0) {Close(); return;}
+                using(Process process=Process.Start(new ProcessStartInfo(final){UseShellExecute=false,WorkingDirectory=folder})) { Hide(); await Task.Run(()=>process.WaitForExit()); Result=process.ExitCode; } try { File.Delete(final); } catch(Exception) {} if(Result==0) {Close(); return;}
                 Show(); cancelButton.Enabled=true; status.Text="Installation did not finish."; detail.Text="Run the setup again, or ask for help on Discord."; retry.Visible=true;
             }
         } catch(Exception error) {
